@@ -227,7 +227,7 @@ namespace ompMonCount
 							if (EnumPorts(null, 2, m_structPP, pcbNeeded, ref pcbNeeded, ref pcReturned))
 							{
 								PORT_INFO_2[] pi = new PORT_INFO_2[pcReturned];
-								int ip = m_structPP.ToInt32();
+								long ip = m_structPP.ToInt64();
 								Type type = typeof(PORT_INFO_2);
 								// Entries sit back to back in the buffer, so each step advances by
 								// the marshalled size: 32 bytes on 64-bit (three pointers plus two
@@ -317,7 +317,7 @@ namespace ompMonCount
 					if (EnumPorts(null, 2, m_structPP, pcbNeeded, ref pcbNeeded, ref pcReturned))
 					{
 						PORT_INFO_2[] pi = new PORT_INFO_2[pcReturned];
-						int ip = m_structPP.ToInt32();
+						long ip = m_structPP.ToInt64();
 						Type type = typeof(PORT_INFO_2);
 						int size = Marshal.SizeOf(type);
 
@@ -382,7 +382,7 @@ namespace ompMonCount
 					if (EnumPrinters(Flags, null, 2, m_structPP, pcbNeeded, ref pcbNeeded, ref pcReturned))
 					{
 						pi = new PRINTER_INFO_2[pcReturned];
-						int ip = m_structPP.ToInt32();
+						long ip = m_structPP.ToInt64();
 						Type type = typeof(PRINTER_INFO_2);
 						int size = Marshal.SizeOf(type);
 
