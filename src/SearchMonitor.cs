@@ -253,8 +253,8 @@ namespace ompMonCount
 										i++;
 									}
 								}
-								Marshal.FreeHGlobal(m_structPP);
 							}
+							Marshal.FreeHGlobal(m_structPP);
 							iReturnValue = Marshal.GetLastWin32Error();
 						}
 					}
@@ -332,8 +332,8 @@ namespace ompMonCount
 								pReturne++;
 							}
 						}
-						Marshal.FreeHGlobal(m_structPP);
 					}
+					Marshal.FreeHGlobal(m_structPP);
 					iReturnValue = Marshal.GetLastWin32Error();
 				}
 			}
@@ -410,8 +410,8 @@ namespace ompMonCount
 								ClosePrinter(hPrinter);
 							}
 						}
-						Marshal.FreeHGlobal(m_structPP);
 					}
+					Marshal.FreeHGlobal(m_structPP);
 					iReturnValue = Marshal.GetLastWin32Error();
 				}
 			}
