@@ -223,11 +223,11 @@ namespace ompMonCount
 						// method still returns true.
 						if (iReturnValue == ERROR_INSUFFICIENT_BUFFER)
 						{
-							IntPtr m_structPP = Marshal.AllocHGlobal((int)pcbNeeded);
-							if (EnumPorts(null, 2, m_structPP, pcbNeeded, ref pcbNeeded, ref pcReturned))
+							IntPtr pBuffer = Marshal.AllocHGlobal((int)pcbNeeded);
+							if (EnumPorts(null, 2, pBuffer, pcbNeeded, ref pcbNeeded, ref pcReturned))
 							{
 								PORT_INFO_2[] pi = new PORT_INFO_2[pcReturned];
-								long ip = m_structPP.ToInt64();
+								long ip = pBuffer.ToInt64();
 								Type type = typeof(PORT_INFO_2);
 								// Entries sit back to back in the buffer, so each step advances by
 								// the marshalled size: 32 bytes on 64-bit (three pointers plus two
@@ -254,7 +254,7 @@ namespace ompMonCount
 									}
 								}
 							}
-							Marshal.FreeHGlobal(m_structPP);
+							Marshal.FreeHGlobal(pBuffer);
 							iReturnValue = Marshal.GetLastWin32Error();
 						}
 					}
@@ -313,11 +313,11 @@ namespace ompMonCount
 
 				if (iReturnValue == ERROR_INSUFFICIENT_BUFFER)
 				{
-					IntPtr m_structPP = Marshal.AllocHGlobal((int)pcbNeeded);
-					if (EnumPorts(null, 2, m_structPP, pcbNeeded, ref pcbNeeded, ref pcReturned))
+					IntPtr pBuffer = Marshal.AllocHGlobal((int)pcbNeeded);
+					if (EnumPorts(null, 2, pBuffer, pcbNeeded, ref pcbNeeded, ref pcReturned))
 					{
 						PORT_INFO_2[] pi = new PORT_INFO_2[pcReturned];
-						long ip = m_structPP.ToInt64();
+						long ip = pBuffer.ToInt64();
 						Type type = typeof(PORT_INFO_2);
 						int size = Marshal.SizeOf(type);
 
@@ -333,7 +333,7 @@ namespace ompMonCount
 							}
 						}
 					}
-					Marshal.FreeHGlobal(m_structPP);
+					Marshal.FreeHGlobal(pBuffer);
 					iReturnValue = Marshal.GetLastWin32Error();
 				}
 			}
@@ -378,11 +378,11 @@ namespace ompMonCount
 				// 列挙バッファのサイズを求めるため、2回目のコールでバッファサイズを返します
 				if (iReturnValue == ERROR_INSUFFICIENT_BUFFER)
 				{
-					IntPtr m_structPP = Marshal.AllocHGlobal((int)pcbNeeded);
-					if (EnumPrinters(Flags, null, 2, m_structPP, pcbNeeded, ref pcbNeeded, ref pcReturned))
+					IntPtr pBuffer = Marshal.AllocHGlobal((int)pcbNeeded);
+					if (EnumPrinters(Flags, null, 2, pBuffer, pcbNeeded, ref pcbNeeded, ref pcReturned))
 					{
 						pi = new PRINTER_INFO_2[pcReturned];
-						long ip = m_structPP.ToInt64();
+						long ip = pBuffer.ToInt64();
 						Type type = typeof(PRINTER_INFO_2);
 						int size = Marshal.SizeOf(type);
 
@@ -411,7 +411,7 @@ namespace ompMonCount
 							}
 						}
 					}
-					Marshal.FreeHGlobal(m_structPP);
+					Marshal.FreeHGlobal(pBuffer);
 					iReturnValue = Marshal.GetLastWin32Error();
 				}
 			}
